@@ -244,8 +244,6 @@ namespace DortaLix {
 
 				//No matter what, we are uninstalling (again)
 				if (app != null) {
-					//The version of this application that was installed is here
-					Version newPackageVersion = new Version(app.Version);
 					// Combine the uninstall string parameters with the silent/immediate
 					// reboot suppression switch.
 					string uninstallParms = FormUninstallParms(app.UninstallParms, UninstallExtraParameters);

@@ -49,6 +49,12 @@ namespace DortaLix.Tests {
 		}
 
 		[Fact]
+		public void UninstallsAnEntryWithoutDisplayVersion() {
+			Assert.Equal(0, Run(new[] { Native, "{A2}", "Message Center Plus", null, Stub + " /X{A2}" }));
+			Assert.Equal(new[] { "/X{A2} /qn /norestart" }, File.ReadAllLines(Log));
+		}
+
+		[Fact]
 		public void ReadsThe32BitViewAndReturnsTheUninstallersExitCode() {
 			Assert.Equal(1, Run(
 				new[] { Native, "{B1}", "Another App", "1.0", Stub + " /X{B1}" },
