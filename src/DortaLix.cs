@@ -202,6 +202,10 @@ namespace DortaLix {
 						// Are we going to wait for exit? (not always a good idea
 						// with MSP uninstalls)
 						if (Wait) {
+							// Drain the redirected streams, or a child that fills a pipe blocks
+							// and never exits.
+							proc.BeginOutputReadLine();
+							proc.BeginErrorReadLine();
 							// A timeout of -1 waits with no limit, so ExitCode is valid once this
 							// returns.
 							proc.WaitForExit(-1);

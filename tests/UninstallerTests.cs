@@ -37,6 +37,8 @@ namespace DortaLix.Tests {
 			start.UseShellExecute = false;
 			start.WorkingDirectory = Dir;
 			using (Process proc = Process.Start(start)) {
+				if (!proc.WaitForExit(60000))
+					proc.Kill();
 				proc.WaitForExit();
 				return proc.ExitCode;
 			}
@@ -60,6 +62,11 @@ namespace DortaLix.Tests {
 				new[] { Native, "{B1}", "Another App", "1.0", Stub + " /X{B1}" },
 				new[] { Alt, "{B2}", "Message Center Plus", "1.0", "/bin/false /X{B2}" }));
 			Assert.False(File.Exists(Log));
+		}
+
+		[Fact]
+		public void WaitsForAnUninstallerThatWritesMoreThanAPipeHolds() {
+			Assert.Equal(1, Run(new[] { Native, "{D1}", "Message Center Plus", "1.0", "/bin/cat /bin/bash" }));
 		}
 
 		[Fact]
